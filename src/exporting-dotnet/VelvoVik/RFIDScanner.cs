@@ -2,8 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Threading.Tasks;
 using System.Threading;
-using Windows.Devices.Enumeration;
-using Windows.Devices.Bluetooth.Background;
 using Windows.Devices.Bluetooth.GenericAttributeProfile;
 using Windows.Devices.Bluetooth.Advertisement;
 using Windows.Storage.Streams;
@@ -197,7 +195,7 @@ namespace GARSAVIA.ZENLETOR.handy
 
                     Thread bleThread = new Thread(new ThreadStart(() =>
                     {
-                        ScanDeviceCallbackHandler(deviceId, info);
+                        ScanDeviceCallbackHandler?.Invoke(deviceId, info);
                     }));
                     bleThread.Start();
 
@@ -345,6 +343,29 @@ namespace GARSAVIA.ZENLETOR.handy
             }
         }
 
+
+        /// <summary>
+        /// 切断処理
+        /// </summary>
+        public void Close()
+        {
+            if (mGattReaderMessage != null)
+            {
+                mGattReaderMessage.ValueChanged -= Charactristic_ValueChanged;
+            }
+            if (mBluetoothDevice != null)
+            {
+                mBluetoothDevice.ConnectionStatusChanged -= ConnectionStatusChanged;
+            }
+            mService?.Dispose();
+            mBluetoothDevice?.Dispose();
+
+            mGattCommandCode = null;
+            mGattTagInfo = null;
+            mGattReaderMessage = null;
+            mService = null;
+            mBluetoothDevice = null;
+        }
 
         /// <summary>
         /// デバイスの状態が変化
