@@ -49,8 +49,8 @@ try
     var tags = 0;
     scanner.DataReceivedHandler = (sender, tag) =>
     {
-        Interlocked.Increment(ref tags);
         Console.WriteLine($"Tag: {tag}");
+        Interlocked.Increment(ref tags);
     };
     var count = await scanner.GetRecordCount();
     Console.WriteLine($"Stored records: {count}");

@@ -65,6 +65,12 @@ namespace VelvoVik.Stubs
 
         public bool IsOn { get; private set; } = true;
 
+        // false: FF84 sends no message, and switching its indications on fails.
+        public bool Indicates { get; set; } = true;
+
+        // false: reads of FF82 fail.
+        public bool TagDataReadable { get; set; } = true;
+
         public DateTimeOffset Clock => mClockSetTo + (DateTimeOffset.UtcNow - mClockSetAt);
 
         internal ConcurrentDictionary<BluetoothLEDevice, byte> Links { get; } = new ConcurrentDictionary<BluetoothLEDevice, byte>();

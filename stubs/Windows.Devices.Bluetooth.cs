@@ -74,7 +74,7 @@ namespace Windows.Devices.Bluetooth
 
         internal void Indicate(byte[] message)
         {
-            if (Reachable)
+            if (Reachable && Reader.Indicates)
             {
                 mIndicating?.RaiseValueChanged(message);
             }
@@ -104,6 +104,7 @@ namespace Windows.Devices.Bluetooth.GenericAttributeProfile
     {
         Success,
         Unreachable,
+        ProtocolError,
     }
 
     public enum GattClientCharacteristicConfigurationDescriptorValue
@@ -207,6 +208,10 @@ namespace Windows.Devices.Bluetooth.GenericAttributeProfile
             {
                 return Task.FromResult(GattCommunicationStatus.Unreachable);
             }
+            if (!mDevice.Reader.Indicates)
+            {
+                return Task.FromResult(GattCommunicationStatus.ProtocolError);
+            }
             var on = clientCharacteristicConfigurationDescriptorValue == GattClientCharacteristicConfigurationDescriptorValue.Indicate;
             mDevice.SetIndicating(this, on);
             if (on)
@@ -231,6 +236,10 @@ namespace Windows.Devices.Bluetooth.GenericAttributeProfile
             if (!mDevice.Reachable)
             {
                 return Task.FromResult(new GattReadResult(GattCommunicationStatus.Unreachable, null));
+            }
+            if (!mDevice.Reader.TagDataReadable)
+            {
+                return Task.FromResult(new GattReadResult(GattCommunicationStatus.ProtocolError, null));
             }
             return Task.FromResult(new GattReadResult(GattCommunicationStatus.Success, new ByteBuffer(mDevice.Reader.ReadTagData())));
         }

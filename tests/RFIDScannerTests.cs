@@ -73,6 +73,12 @@ namespace GARSAVIA.ZENLETOR.handy.Tests
 
             e = await Assert.ThrowsAsync<RFIDScannerException>(() => mScanner.Open("0BADF00D"));
             Assert.Equal(RFIDScannerException.ErrorCode.Timeout, e.Code);
+
+            // Its indications can't be switched on: no reply would ever arrive.
+            mReader.Indicates = false;
+            e = await Assert.ThrowsAsync<RFIDScannerException>(() => mScanner.Open(Id));
+            Assert.Equal(RFIDScannerException.ErrorCode.InvalidOperation, e.Code);
+            Assert.False(mScanner.IsOpened());
         }
 
         [Fact]
@@ -144,6 +150,12 @@ namespace GARSAVIA.ZENLETOR.handy.Tests
             Assert.Equal(49, info.BatteryRemaining);
             Assert.Equal(12u, info.EPCLength);
             Assert.InRange((info.Timestamp - time).TotalSeconds, 0, 2);
+
+            // No reply comes: the command times out.
+            mReader.Indicates = false;
+            var unanswered = mScanner.GetInformation();
+            Assert.Same(unanswered, await Task.WhenAny(unanswered, Task.Delay(15000)));
+            await Assert.ThrowsAsync<TimeoutException>(() => unanswered);
         }
 
         [Fact]
@@ -157,6 +169,15 @@ namespace GARSAVIA.ZENLETOR.handy.Tests
             WaitFor(() => mTags.Count == 2);
             Assert.Equal(new[] { "E28011700000020A1B2C3D4E", "300833B2DDD9014000000001" }, mTags.Select(t => t.Epc));
             Assert.Equal("3000", mTags.First().Pcbit);
+
+            // A load whose reads fail ends, and the next count loads the records.
+            mReader.Records.Enqueue(Convert.FromHexString("E2801170000002"));
+            mReader.TagDataReadable = false;
+            await Record.ExceptionAsync(() => mScanner.GetRecordCount());
+            Thread.Sleep(300);
+            mReader.TagDataReadable = true;
+            Assert.Equal(1, await mScanner.GetRecordCount());
+            WaitFor(() => mTags.Count == 3);
         }
 
         // The long tag does not fit one message: the rest of it is read through FF82.

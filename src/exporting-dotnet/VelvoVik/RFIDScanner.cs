@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Collections.Concurrent;
 using System.Threading.Tasks;
 using System.Threading;
 using Windows.Devices.Bluetooth.GenericAttributeProfile;
@@ -75,7 +76,7 @@ namespace GARSAVIA.ZENLETOR.handy
         private GattCharacteristic mGattCommandCode;
         private GattCharacteristic mGattTagInfo;
         private GattCharacteristic mGattReaderMessage;
-        private Dictionary <string, ulong> mDeviceIdCache;
+        private ConcurrentDictionary <string, ulong> mDeviceIdCache;
 
         // 最終コマンド
         private byte mLatestCommand;
@@ -107,7 +108,7 @@ namespace GARSAVIA.ZENLETOR.handy
             // 能動的スキャン（つまりscan_req好き）
             mWatcher.ScanningMode = BluetoothLEScanningMode.Active;
             // キャッシュ
-            mDeviceIdCache = new Dictionary<string, ulong>();
+            mDeviceIdCache = new ConcurrentDictionary<string, ulong>();
 
         }
 
@@ -187,7 +188,7 @@ namespace GARSAVIA.ZENLETOR.handy
 
                 var deviceId = info.DeviceId;
                 if (!mDeviceIdCache.ContainsKey(deviceId)) {
-                    mDeviceIdCache.Add(deviceId, args.BluetoothAddress);
+                    mDeviceIdCache.TryAdd(deviceId, args.BluetoothAddress);
                 }
 
 
@@ -316,7 +317,10 @@ namespace GARSAVIA.ZENLETOR.handy
                 mGattReaderMessage.ValueChanged += Charactristic_ValueChanged;
 
                 // GATTとの関係を確立する
-                await mGattReaderMessage.WriteClientCharacteristicConfigurationDescriptorAsync(GattClientCharacteristicConfigurationDescriptorValue.Indicate);
+                if (await mGattReaderMessage.WriteClientCharacteristicConfigurationDescriptorAsync(GattClientCharacteristicConfigurationDescriptorValue.Indicate) != GattCommunicationStatus.Success)
+                {
+                    isOpen = false;
+                }
             }
             else
             {
@@ -504,10 +508,14 @@ namespace GARSAVIA.ZENLETOR.handy
                         {
                             try
                             {
-                                // 値が入るまで待つ
+                                // 値が入るまで待つ (タイムアウト付き)
+                                var timeOut = 10000;
                                 while (mRespData == null)
                                 {
                                     Thread.Sleep(50);
+                                    timeOut -= 50;
+                                    if (timeOut <= 0)
+                                        mRespData = new ResponseData(0xEF, null);
                                 }
                             }
                             catch
@@ -577,7 +585,7 @@ namespace GARSAVIA.ZENLETOR.handy
                             // コールバック呼び出し
                             Thread bleThread = new Thread(() =>
                             {
-                                DataReceivedHandler(this, tag);
+                                DataReceivedHandler?.Invoke(this, tag);
                             });
                             bleThread.Start();
 
@@ -608,7 +616,7 @@ namespace GARSAVIA.ZENLETOR.handy
                         // コールバック呼び出し
                         Thread bleThreadAck = new Thread(() =>
                         {
-                            DataReceivedHandler(this, tagAck);
+                            DataReceivedHandler?.Invoke(this, tagAck);
                         });
                         bleThreadAck.Start();
 
@@ -660,17 +668,19 @@ namespace GARSAVIA.ZENLETOR.handy
                             mLoadingStockTagRecords = true;
 
                             int count = BitConverter.ToUInt16(mRespData.OtherInfo, 0);
-                            await Task.Run(async () => {
-                                for(int i = 0; i < count; i++){
-                                    var tagInfo = await ReadTagInformation(null);
-                                    var tag = TagInformation.ValueOf(tagInfo, 0);
+                            try {
+                                await Task.Run(async () => {
+                                    for(int i = 0; i < count; i++){
+                                        var tagInfo = await ReadTagInformation(null);
+                                        var tag = TagInformation.ValueOf(tagInfo, 0);
 
-                                    DataReceivedHandler(this, tag);
+                                        DataReceivedHandler(this, tag);
 
-                                }
-                            });
-
-                            mLoadingStockTagRecords = false;
+                                    }
+                                });
+                            } finally {
+                                mLoadingStockTagRecords = false;
+                            }
 
                         }
 
@@ -726,6 +736,7 @@ namespace GARSAVIA.ZENLETOR.handy
             
             while (byteList.Count < (dataLength / 8) + 2)
             {
+                var readBytes = byteList.Count;
                 var result = await mGattTagInfo.ReadValueAsync(BluetoothCacheMode.Uncached);
                 if (result.Status == GattCommunicationStatus.Success)
                 {
@@ -743,6 +754,12 @@ namespace GARSAVIA.ZENLETOR.handy
                             byteList.Add(resp[i]);
                         }
                     }
+                }
+                // 読み出せなかったら止める
+                if (byteList.Count == readBytes)
+                {
+                    throw new RFIDScannerException(RFIDScannerException.ErrorCode.InvalidOperation,
+                        "タグ情報の読み出しに失敗しました");
                 }
             }
 
