@@ -409,7 +409,7 @@ namespace GARSAVIA.ZENLETOR.handy
             byte[] param = BitConverter.GetBytes((int)seconds);
             var data = await SendDirectCommand(REQ_SET_TIME, param);
 
-            if (data.Status != 0x00)
+            if (data.Status != ResponseData.STATUS_SUCCEEDED)
             {
                 data.ThrowException();
             }
@@ -422,7 +422,7 @@ namespace GARSAVIA.ZENLETOR.handy
         public async Task<DeviceInformation> GetInformation()
         {
             var data = await SendDirectCommand(REQ_GET_INFORMATION);
-            if (data.Status != 0x00)
+            if (data.Status != ResponseData.STATUS_SUCCEEDED)
             {
                 data.ThrowException();
             }
@@ -434,7 +434,7 @@ namespace GARSAVIA.ZENLETOR.handy
         public async Task<int> GetRecordCount()
         {
             var data = await SendDirectCommand(REQ_GET_RECORDS_COUNT);
-            if (data.Status != 0x00)
+            if (data.Status != ResponseData.STATUS_SUCCEEDED)
             {
                 data.ThrowException();
             }
@@ -446,7 +446,7 @@ namespace GARSAVIA.ZENLETOR.handy
         {
             var data = await SendDirectCommand(REQ_START_POLLING);
 
-            if (data.Status != 0x00)
+            if (data.Status != ResponseData.STATUS_SUCCEEDED)
             {
                 data.ThrowException();
             }
@@ -456,7 +456,7 @@ namespace GARSAVIA.ZENLETOR.handy
         {
             var data = await SendDirectCommand(REQ_STOP_POLLING);
 
-            if (data.Status != 0x00)
+            if (data.Status != ResponseData.STATUS_SUCCEEDED)
             {
                 data.ThrowException();
             }
@@ -515,28 +515,28 @@ namespace GARSAVIA.ZENLETOR.handy
                                     Thread.Sleep(50);
                                     timeOut -= 50;
                                     if (timeOut <= 0)
-                                        mRespData = new ResponseData(0xEF, null);
+                                        mRespData = new ResponseData(ResponseData.STATUS_ERR_TIMEOUT, null);
                                 }
                             }
                             catch
                             {
-                                mRespData = new ResponseData(0xF7, null);
+                                mRespData = new ResponseData(ResponseData.STATUS_ERR_UNEXPECTED, null);
                             }
                             return mRespData;
                         });
                     }
                     else
                     {
-                        mRespData = new ResponseData(0x00, null);
+                        mRespData = new ResponseData(ResponseData.STATUS_SUCCEEDED, null);
                     }
                 }
                 else if (state == GattCommunicationStatus.Unreachable)
                 {
-                    mRespData = new ResponseData(0xEF, null);
+                    mRespData = new ResponseData(ResponseData.STATUS_ERR_TIMEOUT, null);
                 }
                 else
                 {
-                    mRespData = new ResponseData(0xF7, null);
+                    mRespData = new ResponseData(ResponseData.STATUS_ERR_UNEXPECTED, null);
                 }
             }
             finally
@@ -651,13 +651,13 @@ namespace GARSAVIA.ZENLETOR.handy
                         // 装置情報/小型RFIDリーダの装置毎の情報(装置シリal, バージョン番号, Rev番号, 保留中履歴数)
                         var info = new byte[param * 2];
                         Array.Copy(resp, 2, info, 0, info.Length);
-                        mRespData = new ResponseData(0x00, info);
+                        mRespData = new ResponseData(ResponseData.STATUS_SUCCEEDED, info);
                         break;
 
                     // 直接コマンド応答(個別)
                     case 0x9:
                         // 保留中履歴数 -> タグ情報送信
-                        mRespData = new ResponseData(0x00, new byte[] { resp[2], resp[3] });
+                        mRespData = new ResponseData(ResponseData.STATUS_SUCCEEDED, new byte[] { resp[2], resp[3] });
 
                         // 未送信タグ情報開始
                         if(DataReceivedHandler != null){
@@ -693,7 +693,7 @@ namespace GARSAVIA.ZENLETOR.handy
             }
             catch
             {
-                mRespData = new ResponseData(0xF7, null);
+                mRespData = new ResponseData(ResponseData.STATUS_ERR_UNEXPECTED, null);
             }
         }
 
