@@ -182,9 +182,9 @@ namespace GARSAVIA.ZENLETOR.handy
                 reader.ReadBytes(dataArray);
 
                 // 0 = advertise_preamble, 1 = reserved
-                byte[] haiTag = new byte[13];
-                Array.Copy(dataArray, 2, haiTag, 0, haiTag.Length);
-                var info = DeviceInformation.FromAdvertise(haiTag);
+                byte[] advertiseData = new byte[13];
+                Array.Copy(dataArray, 2, advertiseData, 0, advertiseData.Length);
+                var info = DeviceInformation.FromAdvertise(advertiseData);
 
                 var deviceId = info.DeviceId;
                 if (!mDeviceIdCache.ContainsKey(deviceId)) {
@@ -253,7 +253,7 @@ namespace GARSAVIA.ZENLETOR.handy
                 mWatcher.AdvertisementFilter.Advertisement.ManufacturerData.Clear();
                 mWatcher.AdvertisementFilter.Advertisement.ManufacturerData.Add(manufacturerData);
 
-                var state = await Task.Run(() =>
+                var address = await Task.Run(() =>
                 {
                     mWatcher.Start();
                     var timeOut = 10000;
@@ -270,7 +270,7 @@ namespace GARSAVIA.ZENLETOR.handy
                         addr = mDeviceIdCache[deviceId];
                     return addr;
                 });
-                if (state == 0)
+                if (address == 0)
                 {
                     throw new RFIDScannerException(RFIDScannerException.ErrorCode.Timeout,
                         "小型RFIDリーダとの接続がタイムアウトしました");
@@ -286,15 +286,15 @@ namespace GARSAVIA.ZENLETOR.handy
 
 
             // 必要なサービスを取得
-            var desResult = await mBluetoothDevice.GetGattServicesForUuidAsync(new Guid(UUID_READER_SERVICE));
-            if (desResult.Status != GattCommunicationStatus.Success)
+            var serviceResult = await mBluetoothDevice.GetGattServicesForUuidAsync(new Guid(UUID_READER_SERVICE));
+            if (serviceResult.Status != GattCommunicationStatus.Success)
             {
                 throw new RFIDScannerException(RFIDScannerException.ErrorCode.InvalidOperation,
                     "小型RFIDリーダとの接続に失敗しました");
             }
             var isOpen = true;
 
-            mService = desResult.Services[0];
+            mService = serviceResult.Services[0];
 
             // 必要なデータ通信用キャラクタリスティックを取得
             // コマンド送信用
@@ -568,7 +568,6 @@ namespace GARSAVIA.ZENLETOR.handy
                     reader.ReadBytes(resp);
                 }
                 int command = resp[0] & 0x0F;
-                var status = resp[1];
                 var param = resp[1] & 0x0F;
                 switch (command)
                 {
@@ -607,11 +606,11 @@ namespace GARSAVIA.ZENLETOR.handy
                         var cmStrength_ack = (resp[2] & 0x0F);
                         var strength_ack = Math.Max(bsStrength_ack, cmStrength_ack);
 
-                        var _diff_ack = Math.Abs(bsStrength_ack - cmStrength_ack);
-                        var diff_ack = 2.1 * strength_ack + 10 * Math.Log10(1 + Math.Pow(10, -1.0 * _diff_ack / 10)) - 79.5;
+                        var diff_ack = Math.Abs(bsStrength_ack - cmStrength_ack);
+                        var rssi_ack = 2.1 * strength_ack + 10 * Math.Log10(1 + Math.Pow(10, -1.0 * diff_ack / 10)) - 79.5;
 
                         var tagInfoAck = await ReadTagInformation(null);
-                        var tagAck = TagInformation.ValueOf(tagInfoAck, (int)diff_ack);
+                        var tagAck = TagInformation.ValueOf(tagInfoAck, (int)rssi_ack);
 
                         // コールバック呼び出し
                         Thread bleThreadAck = new Thread(() =>
